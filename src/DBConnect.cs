@@ -28,7 +28,7 @@ namespace AutoUpdater
             // Default server, kept when servername.txt has no lines. A missing file throws before
             // this matters.
             source =  ".\\sqlexpress";
-            string[] lines = File.ReadAllLines(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\servername.txt");//path of servername.txt file
+            string[] lines = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "servername.txt"));//path of servername.txt file
             foreach (string line in lines)
             {
                 i = i + 1;
