@@ -11,7 +11,7 @@ namespace AutoUpdater
     public class RestApi
     {
 
-        private const string urlString = "http://service.example/api2/handler1.ashx";
+        private const string urlString = "https://service.example/api2/handler1.ashx";
         private const int bufferSize = 4096;
 
         private String Load(String contents)
@@ -21,10 +21,16 @@ namespace AutoUpdater
             req.Method = "POST";
             req.Timeout = 60000;
             Stream requestStream = req.GetRequestStream();
-            StreamWriter writer = new StreamWriter(requestStream);
-            writer.Write(contents);
-            writer.Flush();
-            requestStream.Close();
+            try
+            {
+                StreamWriter writer = new StreamWriter(requestStream);
+                writer.Write(contents);
+                writer.Flush();
+            }
+            finally
+            {
+                requestStream.Close();
+            }
             WebResponse webResponse = req.GetResponse();
             Stream webResponseStream = webResponse.GetResponseStream();
             MemoryStream memoryStream = new MemoryStream();

@@ -1,11 +1,17 @@
 // Stand-in for the remote service handler1.ashx: answers the nine methods that RestApi calls,
-// from in-memory state seeded by servicedata.json.
+// from in-memory state seeded by servicedata.json. It answers only over TLS, as a proxy's CONNECT
+// tunnel to service.example, with a self-signed certificate that it makes at start.
 using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -19,11 +25,13 @@ namespace ServiceStub
         public static JArray Pushes = new JArray();
         public static JArray PreFactors = new JArray();
         public static JArray Messages = new JArray();
+        public static X509Certificate2 Certificate;
 
         public static void Main(string[] args)
         {
             Start(int.Parse(args[0]));
-            Console.WriteLine("Stand-in service listening on port " + args[0]);
+            File.WriteAllText("service.pem", Certificate.ExportCertificatePem());
+            Console.WriteLine("Stand-in service listening on port " + args[0] + ", its certificate in service.pem");
             Thread.Sleep(Timeout.Infinite);
         }
 
@@ -32,8 +40,12 @@ namespace ServiceStub
             JObject data = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "servicedata.json")));
             Players = (JObject)data["Players"];
             Upgrades = (JArray)data["Upgrades"];
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int inner = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
             HttpListener listener = new HttpListener();
-            listener.Prefixes.Add("http://*:" + port + "/");
+            listener.Prefixes.Add("http://*:" + inner + "/");
             listener.Start();
             new Thread(() =>
             {
@@ -57,6 +69,48 @@ namespace ServiceStub
                     context.Response.Close();
                 }
             }) { IsBackground = true }.Start();
+            using (ECDsa key = ECDsa.Create())
+            {
+                CertificateRequest request = new CertificateRequest("CN=service.example", key, HashAlgorithmName.SHA256);
+                SubjectAlternativeNameBuilder names = new SubjectAlternativeNameBuilder();
+                names.AddDnsName("service.example");
+                request.CertificateExtensions.Add(names.Build());
+                Certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+            }
+            TcpListener front = new TcpListener(IPAddress.Any, port);
+            front.Start();
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    TcpClient client = front.AcceptTcpClient();
+                    Task.Run(() => Tunnel(client, inner));
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        static void Tunnel(TcpClient client, int inner)
+        {
+            using (client)
+            {
+                NetworkStream stream = client.GetStream();
+                String head = "";
+                int b;
+                while (!head.EndsWith("\r\n\r\n") && (b = stream.ReadByte()) >= 0)
+                    head += (char)b;
+                if (!head.StartsWith("CONNECT "))
+                {
+                    stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 403 Forbidden\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"));
+                    return;
+                }
+                stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n"));
+                using (SslStream tls = new SslStream(stream))
+                using (TcpClient service = new TcpClient("127.0.0.1", inner))
+                {
+                    tls.AuthenticateAsServer(Certificate);
+                    Task.WaitAny(tls.CopyToAsync(service.GetStream()), service.GetStream().CopyToAsync(tls));
+                }
+            }
         }
 
         static JObject Call(String method, JObject p)

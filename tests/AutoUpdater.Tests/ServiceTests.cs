@@ -20,6 +20,7 @@ namespace AutoUpdater.Tests
             probe.Stop();
             Program.Start(port);
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + port);
+            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => certificate.GetCertHashString() == Program.Certificate.GetCertHashString();
         }
     }
 
