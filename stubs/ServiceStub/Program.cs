@@ -40,10 +40,7 @@ namespace ServiceStub
             JObject data = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "servicedata.json")));
             Players = (JObject)data["Players"];
             Upgrades = (JArray)data["Upgrades"];
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int inner = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int inner = FreePort();
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add("http://*:" + inner + "/");
             listener.Start();
@@ -87,6 +84,15 @@ namespace ServiceStub
                     Task.Run(() => Tunnel(client, inner));
                 }
             }) { IsBackground = true }.Start();
+        }
+
+        public static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         static void Tunnel(TcpClient client, int inner)

@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using AutoUpdater;
 using Newtonsoft.Json.Linq;
 using ServiceStub;
@@ -14,10 +13,7 @@ namespace AutoUpdater.Tests
     {
         public ServiceFixture()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = Program.FreePort();
             Program.Start(port);
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + port);
             ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => certificate.GetCertHashString() == Program.Certificate.GetCertHashString();
