@@ -78,9 +78,9 @@ namespace AutoUpdater
         private string sendSingleNotify(string player_id)
         {
             string res = "";
-            string[] dd = { player_id };
+            string[] player_ids = { player_id };
             api = new RestApi();
-            JObject ret = api.SendNotifyByPlayerID(dd, _msgText);
+            JObject ret = api.SendNotifyByPlayerID(player_ids, _msgText);
             if (ret.ToString().IndexOf("\"Successful\": false", 0) > 0)
             {
                 res = "|ارسال : ناموفق ";
@@ -101,10 +101,10 @@ namespace AutoUpdater
             return res;
         }
 
-        private string updateNotifyRefID(int pack_id, string res)
+        private string updateNotifyRefID(int pack_id, string ref_id)
         {
             string restxt = "";
-            JObject ret = api.UpdateNotifyRefID(pack_id, res);
+            JObject ret = api.UpdateNotifyRefID(pack_id, ref_id);
             if (ret.ToString().IndexOf("\"Successful\": false", 0) > 0)
             {
                 restxt = "|به روز رسانی : ناموفق ";
