@@ -39,7 +39,6 @@ namespace AutoUpdater
             string res = "";
             _playerID = "";
             _packageID = 0;
-            _msgText = "";
             _msgText = msg_txt;
 
             JObject ret = api.AddSingleNotify(11, customer_id, msg_title, _msgText, "", "", "", "");
@@ -88,9 +87,7 @@ namespace AutoUpdater
             else
             {
                 res = "|ارسال : موفق ";
-                string s = "";
-                s = ret["Value"].ToString();
-                res += updateNotifyRefID(_packageID, s);
+                res += updateNotifyRefID(_packageID, ret["Value"].ToString());
 
             }
 
@@ -111,9 +108,7 @@ namespace AutoUpdater
             }
             else
             {
-                int i = 0;
-                i = int.Parse(ret["Value"].ToString());
-                if (i > 0)
+                if (int.Parse(ret["Value"].ToString()) > 0)
                 {
                     restxt = "|به روز رسانی : موفق ";
                 }
